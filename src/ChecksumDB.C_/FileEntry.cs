@@ -1,0 +1,8 @@
+namespace ChecksumDB
+{
+    public class FileEntry
+    { public string Checksum;	
+        public long TimeStamp;	
+        public long FileSize;	
+    }
+}
