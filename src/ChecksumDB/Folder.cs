@@ -31,7 +31,7 @@ namespace ChecksumDB
                 lock (progress)
                 {
                     progress.ScanTask = "Scanning " + System.IO.Path.GetFileName(file);
-                    progress.ScanProgress = (float)(ChecksumDB.TotalDone) / (float)(ChecksumDB.TotalSize);
+                    progress.ScanProgress = (float)ChecksumDB.TotalDone / ChecksumDB.TotalSize;
                 }
 
                 string csum = entry.Checksum;
@@ -41,9 +41,7 @@ namespace ChecksumDB
                     )
                 {
                     // recompute the checksum if the timestamp or size doesn't match the cache
-                    byte[] raw;
-                    raw = File.ReadAllBytes(file);
-                    csum = System.BitConverter.ToString(md5.ComputeHash(raw)).Replace("-", "");
+                    csum = System.BitConverter.ToString(md5.ComputeHash(File.ReadAllBytes(file))).Replace("-", "");
                 }
 
                 ChecksumDB.TotalDone += fi.Length;
@@ -259,7 +257,7 @@ namespace ChecksumDB
             {
                 Size += DirSize(di);
             }
-            return (Size);
+            return Size;
         }
 
 
@@ -271,7 +269,7 @@ namespace ChecksumDB
             lock (progress)
             {
                 progress.ScanTask = "Checking size of " + path;
-                progress.ScanProgress = (float)(ChecksumDB.TotalDone) / (float)(ChecksumDB.TotalSize);
+                progress.ScanProgress = (float)ChecksumDB.TotalDone / ChecksumDB.TotalSize;
             }
 
             if (!Directory.Exists(path))
@@ -346,8 +344,7 @@ namespace ChecksumDB
         {
             using (FileStream fs = System.IO.File.Open(fileName, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
             {
-                int len = bytes.Length;
-                fs.Write(bytes, 0, len);
+                fs.Write(bytes, 0, bytes.Length);
             }
         }
     }
