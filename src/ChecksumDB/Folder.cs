@@ -244,20 +244,20 @@ namespace ChecksumDB
 
         private static long DirSize(DirectoryInfo d)
         {
-            long Size = 0;
+            long size = 0;
             // Calculate the number of bytes in all files in directory 
             FileInfo[] fis = d.GetFiles();
             foreach (FileInfo fi in fis)
             {
-                Size += fi.Length;
+                size += fi.Length;
             }
             // Add subdirectory. 
             DirectoryInfo[] dis = d.GetDirectories();
             foreach (DirectoryInfo di in dis)
             {
-                Size += DirSize(di);
+                size += DirSize(di);
             }
-            return Size;
+            return size;
         }
 
 
@@ -278,7 +278,7 @@ namespace ChecksumDB
             TotalSize = DirSize(new DirectoryInfo(path));
 
             Folder output = new Folder();
-            string[] files = Directory.GetDirectories(path);
+            string[] directories = Directory.GetDirectories(path);
             var md5 = System.Security.Cryptography.MD5.Create();
 
             var cache = ReadCache(path);
@@ -293,9 +293,9 @@ namespace ChecksumDB
             {
                 db.SaveCache(path);
             }
-            catch (Exception e2)
+            catch (Exception e)
             {
-                progress.Logger.Log(ASORSYNC.Logging.LogLevel.Warning, e2);
+                progress.Logger.Log(ASORSYNC.Logging.LogLevel.Warning, e);
             }
 
 
