@@ -1,8 +1,9 @@
 namespace ChecksumDB
 {
     public class FileEntry
-    { public string Checksum;	
-        public long TimeStamp;	
-        public long FileSize;	
+    {
+        public string Checksum;
+        public long TimeStamp;
+        public long FileSize;
     }
 }
